@@ -27,7 +27,8 @@ public class ProgramTests
     }
 
     // Calls Main in-process. Each message box it shows is kept as "caption: text" and answered
-    // with the button whose text holds `answer`, else with OK.
+    // with the button whose text holds `answer`, else with OK. Mono keeps a box's text in the
+    // private field msgbox_text: it draws the message in no control.
     int Run(string answer, params string[] args)
     {
         using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
