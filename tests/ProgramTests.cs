@@ -84,11 +84,13 @@ public class ProgramTests
         Assert.Empty(boxes);
     }
 
-    // The stand-in dialog reads standard input, so these run uninstall.exe as a child process.
+    // The stand-in dialog reads standard input, so these run uninstall.exe as a child process
+    // with no display, so that a message box fails at once instead of waiting for an answer.
     static (int, string) SetDefaultChild(string target, string input)
     {
         var psi = new ProcessStartInfo("mono", "\"" + Assembly.Load("uninstall").Location + "\" --set-default " + target)
         { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+        psi.EnvironmentVariables.Remove("DISPLAY");
         using (var p = Process.Start(psi))
         {
             p.StandardInput.Write(input);
@@ -106,6 +108,7 @@ public class ProgramTests
         Assert.Equal(0, code);
         Assert.Contains("KaraokeBox.FLAC (flags 3)", output);
         Assert.Equal(3, SetDefaultChild(".mp3", "").Item1);
+        Assert.Equal(3, SetDefaultChild("../song.mp3", "").Item1);
     }
 
     [Fact]
