@@ -51,7 +51,7 @@ static class Program
         // A value starting with "." and holding no folder separator is used as the extension itself.
         // Anything else is treated as a file path, so "song.FLAC" and "../song.FLAC" give ".FLAC",
         // which is lowercased only for the support check.
-        if (string.IsNullOrEmpty(ext) || ext.StartsWith(".", StringComparison.Ordinal) == false || ext.IndexOfAny(new[] { '\\', '/' }) >= 0)
+        if (string.IsNullOrEmpty(ext) || !ext.StartsWith(".", StringComparison.Ordinal) || ext.IndexOfAny(new[] { '\\', '/' }) >= 0)
             ext = Path.GetExtension(ext);
         if (string.IsNullOrEmpty(ext)) { MessageBox("无法识别的文件类型：" + target); return 2; }
         if (Array.IndexOf(Extensions, ext.ToLowerInvariant()) < 0) { MessageBox("暂不支持为 " + ext + " 设置关联（支持 mp3/wav/flac/m4a）"); return 2; }
